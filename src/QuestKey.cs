@@ -294,7 +294,7 @@ namespace Quest.Licensing
 				else
 				{
 					// Set the license status to non-existant
-					setStatus(1048576);
+					setStatus((int)Call.ReturnCode.LicenseNoEnt);
 
 				} // else
 
